@@ -10,6 +10,12 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
+public enum Team
+{
+    Red,
+    Green
+}
+
 public struct LobbyPlayerData : INetworkSerializable, System.IEquatable<LobbyPlayerData>
 {
     public ulong SteamId;
