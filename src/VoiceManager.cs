@@ -35,6 +35,7 @@ public class VoiceManager : NetworkBehaviour
         {
             Instance = this;
             audioSource = GetComponent<AudioSource>();
+            SteamUser.VoiceRecord = !isSelfMuted;
         }
     }
 
