@@ -20,9 +20,9 @@ namespace Steamworks
         public override string ToString() => Value.ToString();
     }
 
-    public enum Result { OK = 1, Fail = 2 }
+    public enum Result { OK = 1 }
 
-    public enum RoomEnter { Success = 1, Full = 4, Error = 5 }
+    public enum RoomEnter { Success = 1, Full = 4 }
 
     public static class SteamClient
     {

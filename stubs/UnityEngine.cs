@@ -207,7 +207,7 @@ namespace UnityEngine
         /// <summary>Host's side: one frame. Start once before a component's first Update, then Update.</summary>
         public static void RunFrame()
         {
-            List<Component> live = Object.Live<Component>().ToList();
+            IEnumerable<Component> live = Object.Live<Component>();
             foreach (Component c in live.Where(c => !c.started))
             {
                 c.started = true;
@@ -334,7 +334,7 @@ namespace UnityEngine.SceneManagement
         public string name { get; internal set; }
     }
 
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public static class SceneManager
     {
