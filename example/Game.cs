@@ -160,13 +160,14 @@ public class Game
     /// <summary>One line of the player's: click NAME, type NAME TEXT, press KEY or release KEY; then a frame.</summary>
     public void Do(string line)
     {
-        string[] words = line.Trim().Split(' ', 3);
+        string[] words = line.Trim().Split(' ', 2);
+        string rest = words.Length > 1 ? words[1] : "";
         switch (words[0])
         {
-            case "click": Click(line.Trim().Substring(6)); break;
-            case "type": Type(words[1], words.Length > 2 ? words[2] : ""); break;
-            case "press": InputAction.Press(words[1]); break;
-            case "release": InputAction.Release(words[1]); break;
+            case "click": Click(rest); break;
+            case "type": Type(rest.Split(' ')[0], rest.Contains(' ') ? rest.Substring(rest.IndexOf(' ') + 1) : ""); break;
+            case "press": InputAction.Press(rest); break;
+            case "release": InputAction.Release(rest); break;
             default: Console.WriteLine($"? {line}"); break;
         }
         Application.RunFrame();
