@@ -40,9 +40,7 @@ public class JoinTests : LobbyTest
 
         foreach (var (code, password) in new[] { ("qwerty", "4321"), ("asdfgh", "1234") })
         {
-            game.Do("type codeInputField " + code);
-            game.Do("type passwordInputField_Join " + password);
-            game.Do("click joinLobbyButton");
+            JoinByCode(code, password);
 
             Assert.NotNull(game.Find("findLobbyPanel"));
             Assert.Single(lobby.Members);

@@ -71,6 +71,13 @@ public abstract class LobbyTest : IDisposable
         game.Do("click createLobbyButton");
     }
 
+    protected void JoinByCode(string code, string password)
+    {
+        game.Do("type codeInputField " + code);
+        game.Do("type passwordInputField_Join " + password);
+        game.Do("click joinLobbyButton");
+    }
+
     protected ulong NewUser(string name, bool friend = false, Image? avatar = null)
     {
         SteamClient.AddUser(++lastSteamId, name, friend, friend, avatar);

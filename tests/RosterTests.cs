@@ -48,9 +48,7 @@ public class RosterTests : LobbyTest
     {
         if (RunFresh()) return;
         Lobby lobby = OpenLobby(NewUser("Hana"));
-        game.Do("type codeInputField qwerty");
-        game.Do("type passwordInputField_Join 1234");
-        game.Do("click joinLobbyButton");
+        JoinByCode("qwerty", "1234");
         Assert.Null(game.Find("startGameButton"));
 
         Net.LoseServer();
