@@ -1,6 +1,7 @@
 using System;
 using Unity.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Netcode.Transports.Facepunch;
@@ -34,7 +35,7 @@ public struct LobbyPlayerData : INetworkSerializable, System.IEquatable<LobbyPla
     // This is needed for NetworkList to know when an item has changed
     public bool Equals(LobbyPlayerData other)
     {
-        return SteamId == other.SteamId;
+        return SteamId == other.SteamId && ClientId == other.ClientId && SteamName.Equals(other.SteamName) && Team == other.Team;
     }
 }
 
@@ -56,6 +57,10 @@ public class LobbyManager : NetworkBehaviour
 
     // Track Steam IDs associated with client IDs
     private Dictionary<ulong, ulong> clientIdToSteamId = new Dictionary<ulong, ulong>();
+
+    // Kept off the public lobby data: the host checks it when a client connects, and a client sends the one typed to join
+    private string lobbyPassword = "";
+    private AuthTicket authTicket;
 
     private void Awake()
     {
@@ -139,7 +144,8 @@ public class LobbyManager : NetworkBehaviour
 
         // Get the Steam ID from the connection request.
         // For the host, the payload is empty, so we use the local SteamId.
-        // For clients, we read the Steam ID from the payload we sent in JoinLobby.
+        // For clients, we read the Steam ID, the length of a Steam auth ticket that proves it, the ticket
+        // and the password typed to join from the payload we sent in OnLobbyEntered.
         ulong steamId;
         if (request.ClientNetworkId == networkManager.LocalClientId) // This is the host
         {
@@ -148,12 +154,22 @@ public class LobbyManager : NetworkBehaviour
         else // This is a client
         {
             byte[] payload = request.Payload;
-            if (payload == null || payload.Length < sizeof(ulong))
+            if (payload == null || payload.Length < sizeof(ulong) + sizeof(ushort))
             {
                 response.Approved = false;
                 return;
             }
             steamId = System.BitConverter.ToUInt64(payload, 0);
+            int ticketStart = sizeof(ulong) + sizeof(ushort);
+            int passwordStart = ticketStart + System.BitConverter.ToUInt16(payload, sizeof(ulong));
+            // The host's friends, who come from the friends' lobby list or an invite, need no password
+            if (payload.Length < passwordStart
+                || (Encoding.UTF8.GetString(payload, passwordStart, payload.Length - passwordStart) != lobbyPassword && !new Friend(steamId).IsFriend)
+                || SteamUser.BeginAuthSession(payload[ticketStart..passwordStart], steamId) != BeginAuthResult.OK)
+            {
+                response.Approved = false;
+                return;
+            }
         }
             
         // Associate the client ID with the Steam ID
@@ -245,7 +261,7 @@ public class LobbyManager : NetworkBehaviour
         string lobbyCode = GenerateLobbyCode();
         lobby.SetData(HostAddressKey, SteamClient.SteamId.ToString());
         lobby.SetData(LobbyCodeKey, lobbyCode);
-        lobby.SetData(LobbyPasswordKey, password);
+        lobbyPassword = password;
         lobby.SetPublic();
 
         networkManager.StartHost();
@@ -259,8 +275,11 @@ public class LobbyManager : NetworkBehaviour
         CurrentLobby = lobby;
         if (!networkManager.IsHost && !networkManager.IsClient)
         {
-            // We need to pass the Steam ID in the connection payload
-            networkManager.NetworkConfig.ConnectionData = System.BitConverter.GetBytes(SteamClient.SteamId);
+            // We need to pass the Steam ID in the connection payload, with a Steam auth ticket that proves it and the password
+            authTicket = SteamUser.GetAuthSessionTicket();
+            networkManager.NetworkConfig.ConnectionData = System.BitConverter.GetBytes(SteamClient.SteamId)
+                .Concat(System.BitConverter.GetBytes((ushort)authTicket.Data.Length)).Concat(authTicket.Data)
+                .Concat(Encoding.UTF8.GetBytes(lobbyPassword)).ToArray();
             
             var transport = networkManager.GetComponent<FacepunchTransport>();
             transport.targetSteamId = ulong.Parse(lobby.GetData(HostAddressKey));
@@ -268,7 +287,7 @@ public class LobbyManager : NetworkBehaviour
             networkManager.StartClient();
         }
         UIManager.Instance.ShowInLobbyPanel();
-        UIManager.Instance.UpdateLobbyInfoText(lobby.GetData(LobbyCodeKey), lobby.GetData(LobbyPasswordKey));
+        UIManager.Instance.UpdateLobbyInfoText(lobby.GetData(LobbyCodeKey), lobbyPassword);
     }
 
     public void LeaveLobby()
@@ -284,8 +303,11 @@ public class LobbyManager : NetworkBehaviour
         {
             Debug.Log("[Server] Clearing server state before shutdown.");
             LobbyPlayers.Clear();
+            foreach (ulong steamId in clientIdToSteamId.Values) SteamUser.EndAuthSession(steamId);
             clientIdToSteamId.Clear();
         }
+        authTicket?.Cancel();
+        lobbyPassword = "";
 
         if (CurrentLobby.Id.IsValid)
         {
@@ -313,6 +335,10 @@ public class LobbyManager : NetworkBehaviour
                 if (p.ClientId == clientId) return;
             }
 
+            // A name too long for the fixed string is cut to fit
+            var steamName = new FixedString64Bytes();
+            steamName.CopyFromTruncated(new Friend(steamId).Name);
+
             // Join the smaller team
             int redCount = 0, greenCount = 0;
             foreach (var p in LobbyPlayers)
@@ -327,7 +353,7 @@ public class LobbyManager : NetworkBehaviour
             {
                 SteamId = steamId,
                 ClientId = clientId,
-                SteamName = new Friend(steamId).Name,
+                SteamName = steamName,
                 Team = assignedTeam
             });
         }
@@ -337,6 +363,7 @@ public class LobbyManager : NetworkBehaviour
     {
         if (clientIdToSteamId.ContainsKey(clientId))
         {
+            SteamUser.EndAuthSession(clientIdToSteamId[clientId]);
             clientIdToSteamId.Remove(clientId);
         }
 
@@ -380,10 +407,9 @@ public class LobbyManager : NetworkBehaviour
             if (lobbies == null || lobbies.Length == 0) return;
         
             var lobbyToJoin = lobbies[0];
-            if (lobbyToJoin.GetData(LobbyPasswordKey) == password)
-            {
-                await JoinLobby(lobbyToJoin);
-            }
+            // The host checks the password when this client connects
+            lobbyPassword = password;
+            await JoinLobby(lobbyToJoin);
         }
         catch (Exception e)
         {

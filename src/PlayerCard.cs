@@ -12,6 +12,8 @@ public class PlayerCard : MonoBehaviour
     [SerializeField] private Button muteButton;
 
     private ulong representedSteamId;
+    // Made at run time, so it is not freed with the card: destroyed when replaced or with the card
+    private Texture2D avatarTexture;
 
     public void UpdateDisplay(LobbyPlayerData data, bool isHost)
     {
@@ -42,7 +44,8 @@ public class PlayerCard : MonoBehaviour
             Steamworks.Data.Image? steamAvatar = await SteamFriends.GetLargeAvatarAsync(steamId);
             if (steamAvatar != null)
             {
-                Texture2D avatarTexture = new Texture2D((int)steamAvatar.Value.Width, (int)steamAvatar.Value.Height, TextureFormat.RGBA32, false);
+                if (avatarTexture != null) Destroy(avatarTexture);
+                avatarTexture = new Texture2D((int)steamAvatar.Value.Width, (int)steamAvatar.Value.Height, TextureFormat.RGBA32, false);
                 avatarTexture.LoadRawTextureData(steamAvatar.Value.Data);
                 avatarTexture.Apply();
                 avatarImage.texture = avatarTexture;
@@ -58,5 +61,10 @@ public class PlayerCard : MonoBehaviour
         {
             Debug.LogError("Error getting Steam avatar: " + e.Message);
         }
+    }
+
+    private void OnDestroy()
+    {
+        if (avatarTexture != null) Destroy(avatarTexture);
     }
 }

@@ -64,6 +64,7 @@ public class PlayerVoiceState : NetworkBehaviour
             playerControls.Lobby.PushToTalk.started -= OnPushToTalkStarted;
             playerControls.Lobby.PushToTalk.canceled -= OnPushToTalkCanceled;
             playerControls.Lobby.Disable();
+            playerControls.Dispose();
         }
     }
 }

@@ -45,6 +45,7 @@ public class UIManager : MonoBehaviour
         
         private List<GameObject> playerCardInstances = new List<GameObject>();
         private List<GameObject> lobbyButtonInstances = new List<GameObject>();
+        private int refreshCount = 0;
 
         [Header("CHAT ELEMENTS")]
         [SerializeField] private TMP_InputField chatInputField;
@@ -200,6 +201,7 @@ public class UIManager : MonoBehaviour
         private async void OnRefreshClicked()
         {
             Debug.Log("Refreshing friends lobby list...");
+            int thisRefresh = ++refreshCount;
 
             // Xóa các nút sảnh bạn bè cũ
             foreach (var button in lobbyButtonInstances)
@@ -227,6 +229,12 @@ public class UIManager : MonoBehaviour
             
                 // Lấy tên chủ sảnh TỪ STEAM, không để LobbyData để tránh lỗi
                 string friendName = await GetFriendName(lobby.Owner.Id);
+                // A newer refresh has cleared the list meanwhile, so this one stops
+                if (thisRefresh != refreshCount)
+                {
+                    Destroy(buttonInstance);
+                    return;
+                }
                 buttonInstance.GetComponentInChildren<TextMeshProUGUI>().text = $"{friendName}'s Lobby";
 
                 // Gán dữ liệu sảnh cho nút

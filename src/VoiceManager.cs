@@ -163,11 +163,12 @@ public class VoiceManager : NetworkBehaviour
         }
         
         // A new mono clip is built for each packet and played as a one-shot, so packets can
-        // overlap.
+        // overlap. Each clip is destroyed once it has played.
         AudioClip voiceClip = AudioClip.Create("Voice", audioData.Length, 1, 22050, false);
         voiceClip.SetData(audioData, 0);
 
         audioSource.PlayOneShot(voiceClip);
+        Destroy(voiceClip, voiceClip.length);
     }
     
     private ulong[] GetClientIdsExcluding(ulong clientIdToExclude)
@@ -236,12 +237,11 @@ public class VoiceManager : NetworkBehaviour
         var playerData = GetPlayerDataBySteamId(steamId);
         if (playerData.HasValue && NetworkManager.Singleton != null)
         {
-            if (NetworkManager.Singleton.ConnectedClients.TryGetValue(playerData.Value.ClientId, out NetworkClient client))
+            // The connected-clients table is the server's alone; every machine's spawn manager knows the player objects
+            NetworkObject playerObject = NetworkManager.Singleton.SpawnManager.GetPlayerNetworkObject(playerData.Value.ClientId);
+            if (playerObject != null)
             {
-                if (client.PlayerObject != null)
-                {
-                    return client.PlayerObject.GetComponent<PlayerVoiceState>();
-                }
+                return playerObject.GetComponent<PlayerVoiceState>();
             }
         }
         return null;

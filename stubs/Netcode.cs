@@ -30,6 +30,7 @@ namespace Unity.Netcode
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
         public IReadOnlyDictionary<ulong, NetworkClient> ConnectedClients => connectedClients;
+        public NetworkSpawnManager SpawnManager => new NetworkSpawnManager { Manager = this };
 
         private void Awake() => Singleton = this;
 
@@ -144,6 +145,12 @@ namespace Unity.Netcode
         public NetworkObject PlayerObject;
     }
 
+    public class NetworkSpawnManager
+    {
+        internal NetworkManager Manager;
+        public NetworkObject GetPlayerNetworkObject(ulong clientId) => Manager.ConnectedClients.GetValueOrDefault(clientId)?.PlayerObject;
+    }
+
     public class NetworkObject : MonoBehaviour
     {
         public ulong OwnerClientId { get; internal set; }
@@ -216,6 +223,8 @@ namespace Unity.Netcode
             get => items[index];
             set
             {
+                // An item equal to the one it replaces is no change, and nothing is sent.
+                if (EqualityComparer<T>.Default.Equals(items[index], value)) return;
                 items[index] = value;
                 Changed(NetworkListEvent<T>.EventType.Value, value, index);
             }

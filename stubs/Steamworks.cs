@@ -1,7 +1,8 @@
 // Stand-in for Facepunch.Steamworks (Steamworks, Steamworks.Data) and the Steam client with its
 // servers, kept in memory: the local user, other users and friends, lobbies and their data,
-// callbacks that wait for RunCallbacks, and the voice API (its codec is the identity, 16-bit PCM both
-// ways). Host's-side members play the other Steam users, their invites and the microphone.
+// callbacks that wait for RunCallbacks, auth tickets, and the voice API (its codec is the identity,
+// 16-bit PCM both ways). Host's-side members play the other Steam users, their tickets and invites,
+// and the microphone.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,6 +24,8 @@ namespace Steamworks
     public enum Result { OK = 1 }
 
     public enum RoomEnter { Success = 1, Full = 4 }
+
+    public enum BeginAuthResult { OK = 0, InvalidTicket = 1, DuplicateRequest = 2 }
 
     public static class SteamClient
     {
@@ -128,6 +131,7 @@ namespace Steamworks
         private SteamClient.User User => SteamClient.Users.GetValueOrDefault(Id);
         public string Name => User?.Name;
         public bool IsPlayingThisGame => User?.PlayingThisGame == true;
+        public bool IsFriend => User?.Friend == true;
 
         public FriendGameInfo? GameInfo => IsPlayingThisGame
             ? new FriendGameInfo { Lobby = User.Lobby != 0 ? new Lobby(User.Lobby) : null }
@@ -144,6 +148,9 @@ namespace Steamworks
     public static class SteamUser
     {
         private static readonly List<byte> microphone = new List<byte>();
+        // Steam's servers: each live ticket with the user it was given to; the auth sessions begun here.
+        internal static readonly Dictionary<string, ulong> Tickets = new Dictionary<string, ulong>();
+        private static readonly HashSet<ulong> sessions = new HashSet<ulong>();
 
         public static bool VoiceRecord { get; set; }
 
@@ -163,11 +170,36 @@ namespace Steamworks
             return from.Length;
         }
 
+        public static AuthTicket GetAuthSessionTicket() => TicketFor(SteamClient.SteamId);
+
+        /// <summary>Host's side: the ticket another user's Steam gives that user.</summary>
+        public static AuthTicket TicketFor(SteamId user)
+        {
+            var ticket = new AuthTicket { Data = Guid.NewGuid().ToByteArray() };
+            Tickets[Convert.ToBase64String(ticket.Data)] = user;
+            return ticket;
+        }
+
+        /// <summary>OK when the ticket is live and was given to that user, and no session with it is open.</summary>
+        public static BeginAuthResult BeginAuthSession(byte[] ticketData, SteamId steamId)
+        {
+            if (Tickets.GetValueOrDefault(Convert.ToBase64String(ticketData)) != steamId) return BeginAuthResult.InvalidTicket;
+            return sessions.Add(steamId) ? BeginAuthResult.OK : BeginAuthResult.DuplicateRequest;
+        }
+
+        public static void EndAuthSession(SteamId steamId) => sessions.Remove(steamId);
+
         /// <summary>Host's side: sound reaches the microphone; only what comes while recording is kept.</summary>
         public static void FeedMicrophone(byte[] pcm)
         {
             if (VoiceRecord) microphone.AddRange(pcm);
         }
+    }
+
+    public class AuthTicket
+    {
+        public byte[] Data;
+        public void Cancel() => SteamUser.Tickets.Remove(Convert.ToBase64String(Data));
     }
 }
 

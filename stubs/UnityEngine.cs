@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine, UnityEngine.Events, UnityEngine.SceneManagement): game
-// objects and components with Unity's messages (Awake, OnEnable, OnDisable, Start, Update,
-// OnApplicationQuit, called by name), frames, prefabs copied by Instantiate, scene loads, the log,
-// quitting and a speaker that keeps what it plays. No rendering, physics or assets.
+// objects and components with Unity's messages (Awake, OnEnable, OnDisable, Start, Update, OnDestroy,
+// OnApplicationQuit, called by name), frames of 1/60 s, prefabs copied by Instantiate, scene loads, the
+// log, quitting and a speaker that keeps what it plays. No rendering, physics or assets.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,6 +14,13 @@ namespace UnityEngine
     public class Object
     {
         public string name;
+        internal bool destroyed;
+        // The engine's clock, in seconds, and what Destroy(obj, t) will take when it reaches their time.
+        internal static float Clock;
+        internal static readonly Dictionary<Object, float> Doomed = new Dictionary<Object, float>();
+
+        /// <summary>Host's side: whether Destroy has taken it.</summary>
+        public bool IsDestroyed => destroyed;
 
         /// <summary>Copies the object's hierarchy: fields copied, references inside it pointed at the copies; the copy wakes.</summary>
         public static GameObject Instantiate(GameObject original, Transform parent = null)
@@ -58,11 +65,14 @@ namespace UnityEngine
         /// <summary>Takes the object and its children out of the scene and out of its parent.</summary>
         public static void Destroy(Object obj)
         {
-            var go = (GameObject)obj;
-            go.destroyed = true;
+            obj.destroyed = true;
+            if (obj is not GameObject go) return;
+            foreach (Component c in go.GetComponentsInChildren<Component>().Where(c => c.awake)) c.Send("OnDestroy");
             go.Sync();
             go.transform.Adopt(null);
         }
+
+        public static void Destroy(Object obj, float t) => Doomed[obj] = Clock + t;
 
         public static void DontDestroyOnLoad(Object target) { }
 
@@ -100,7 +110,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> All = new List<GameObject>();
         internal readonly List<Component> Components = new List<Component>();
-        internal bool destroyed, prefab;
+        internal bool prefab;
         public Transform transform { get; }
         public bool activeSelf { get; private set; } = true;
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -136,6 +146,9 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>() =>
             GetComponent<T>() ?? transform.Cast<Transform>().Select(c => c.gameObject.GetComponentInChildren<T>()).FirstOrDefault(c => c != null);
+
+        internal IEnumerable<T> GetComponentsInChildren<T>() =>
+            Components.OfType<T>().Concat(transform.Cast<Transform>().SelectMany(c => c.gameObject.GetComponentsInChildren<T>())).ToList();
 
         public void SetActive(bool value)
         {
@@ -204,7 +217,7 @@ namespace UnityEngine
             HasQuit = true;
         }
 
-        /// <summary>Host's side: one frame. Start once before a component's first Update, then Update.</summary>
+        /// <summary>Host's side: one frame. Start once before a component's first Update, then Update; then what is due to be destroyed.</summary>
         public static void RunFrame()
         {
             IEnumerable<Component> live = Object.Live<Component>();
@@ -214,6 +227,12 @@ namespace UnityEngine
                 c.Send("Start");
             }
             foreach (Component c in live) c.Send("Update");
+            Object.Clock += 1 / 60f;
+            foreach (var due in Object.Doomed.Where(d => d.Value <= Object.Clock).ToList())
+            {
+                Object.Doomed.Remove(due.Key);
+                Object.Destroy(due.Key);
+            }
         }
     }
 
@@ -273,6 +292,7 @@ namespace UnityEngine
         public int channels, frequency;
         public float[] data;
         public int samples => data.Length;
+        public float length => (float)samples / frequency;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, channels = channels, frequency = frequency, data = new float[lengthSamples] };

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using UnityEngine;
 using UnityEngine.Events;
 
@@ -76,6 +77,7 @@ namespace UnityEngine.InputSystem
         }
 
         public void Disable() => enabled.Remove(this);
+        public void Dispose() => Disable();
 
         /// <summary>Host's side: the player presses a key ("v" for "&lt;Keyboard&gt;/v").</summary>
         public static void Press(string key)
@@ -100,10 +102,21 @@ namespace Unity.Collections
 {
     public struct FixedString64Bytes
     {
-        private readonly string value;
+        private string value;
         public FixedString64Bytes(string value) => this.value = value;
         public static implicit operator FixedString64Bytes(string value) => new FixedString64Bytes(value);
         public override string ToString() => value ?? "";
+
+        /// <summary>Keeps the whole characters that fit in its 61 bytes of UTF-8.</summary>
+        public void CopyFromTruncated(string source)
+        {
+            value = "";
+            foreach (Rune r in (source ?? "").EnumerateRunes())
+            {
+                if (Encoding.UTF8.GetByteCount(value) + r.Utf8SequenceLength > 61) return;
+                value += r;
+            }
+        }
     }
 
     public struct FixedString128Bytes

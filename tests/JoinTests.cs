@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text;
 using Netcode.Transports.Facepunch;
 using Steamworks;
 using Steamworks.Data;
@@ -28,7 +29,10 @@ public class JoinTests : LobbyTest
         Assert.Equal("CODE: QWERTY | PASS: 1234", Text("lobbyInfoText"));
         Assert.True(Net.IsClient);
         Assert.False(Net.IsHost);
-        Assert.Equal(BitConverter.GetBytes((ulong)SteamClient.SteamId), Net.NetworkConfig.ConnectionData);
+        byte[] payload = Net.NetworkConfig.ConnectionData;
+        Assert.Equal(BitConverter.GetBytes((ulong)SteamClient.SteamId), payload[..8]);
+        Assert.Equal(BeginAuthResult.OK, SteamUser.BeginAuthSession(payload[10..^4], SteamClient.SteamId));
+        Assert.EndsWith("1234", Encoding.UTF8.GetString(payload));
         Assert.Equal(host, Net.GetComponent<FacepunchTransport>().targetSteamId);
     }
 
@@ -38,14 +42,15 @@ public class JoinTests : LobbyTest
         if (RunFresh()) return;
         Lobby lobby = OpenLobby(NewUser("Hana"));
 
-        foreach (var (code, password) in new[] { ("qwerty", "4321"), ("asdfgh", "1234") })
-        {
-            JoinByCode(code, password);
+        JoinByCode("asdfgh", "1234");
+        Assert.False(Net.IsListening);
+        // A wrong password gets as far as the host, whose refusal ends the connection.
+        JoinByCode("qwerty", "4321");
+        Net.LoseServer();
 
-            Assert.NotNull(game.Find("findLobbyPanel"));
-            Assert.Single(lobby.Members);
-            Assert.False(Net.IsListening);
-        }
+        Assert.NotNull(game.Find("findLobbyPanel"));
+        Assert.Single(lobby.Members);
+        Assert.False(Net.IsListening);
     }
 
     [Fact]

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.Loader;
+using System.Text;
 using Steamworks;
 using Steamworks.Data;
 using TMPro;
@@ -88,10 +89,17 @@ public abstract class LobbyTest : IDisposable
     protected static Lobby OpenLobby(ulong owner, string code = "QWERTY", string password = "1234") =>
         SteamClient.OpenLobby(owner, ("HostAddress", owner.ToString()), ("LobbyCode", code), ("LobbyPassword", password));
 
-    /// <summary>Another machine connects to this host with its SteamId as payload; gives its client id.</summary>
+    /// <summary>What another machine sends on connecting: its SteamId, its Steam auth ticket's length and bytes, the password typed.</summary>
+    protected static byte[] Payload(ulong steamId, string password = "1234")
+    {
+        byte[] ticket = SteamUser.TicketFor(steamId).Data;
+        return BitConverter.GetBytes(steamId).Concat(BitConverter.GetBytes((ushort)ticket.Length)).Concat(ticket).Concat(Encoding.UTF8.GetBytes(password)).ToArray();
+    }
+
+    /// <summary>Another machine connects to this host with the lobby's password; gives its client id.</summary>
     protected ulong Connect(string name, Image? avatar = null)
     {
-        Assert.Null(Net.ConnectRemoteClient(BitConverter.GetBytes(NewUser(name, avatar: avatar))));
+        Assert.Null(Net.ConnectRemoteClient(Payload(NewUser(name, avatar: avatar))));
         return Net.ConnectedClients.Keys.Max();
     }
 }

@@ -30,7 +30,7 @@ public class LobbyTests : LobbyTest
         Assert.True(lobby.IsPublic);
         Assert.Equal(SteamClient.SteamId.ToString(), lobby.GetData("HostAddress"));
         Assert.Equal(Text("lobbyInfoText").Substring(6, 6), lobby.GetData("LobbyCode"));
-        Assert.Equal("1234", lobby.GetData("LobbyPassword"));
+        Assert.Equal("", lobby.GetData("LobbyPassword"));
         Assert.True(Net.IsHost);
         Assert.Equal(new[] { "Player" }, Texts("redTeamPanel"));
         Assert.NotNull(game.Find("Player/hostStarIcon"));

@@ -32,13 +32,16 @@ public class RosterTests : LobbyTest
     }
 
     [Fact]
-    public void AConnectionWithoutAPayloadOrPastEightIsRefused()
+    public void AConnectionWithoutAPayloadOrTheLobbysPasswordOrPastEightIsRefused()
     {
         if (RunFresh()) return;
         CreateLobby();
 
         Assert.NotNull(Net.ConnectRemoteClient(Array.Empty<byte>()));
-        for (int i = 0; i < 7; i++) Connect("P" + i);
+        Assert.NotNull(Net.ConnectRemoteClient(Payload(NewUser("Eve"), "4321")));
+        // The host's friends come from the friends' lobby list or an invite, with no password.
+        Assert.Null(Net.ConnectRemoteClient(Payload(NewUser("Ana", friend: true), "")));
+        for (int i = 0; i < 6; i++) Connect("P" + i);
         Assert.Equal("Lobby is full.", Net.ConnectRemoteClient(BitConverter.GetBytes(NewUser("Zed"))));
         Assert.Equal(8, LobbyManager.Instance.LobbyPlayers.Count);
     }

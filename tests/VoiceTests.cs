@@ -49,6 +49,8 @@ public class VoiceTests : LobbyTest
         AudioClip clip = Speaker.played[0];
         Assert.Equal((1, 22050), (clip.channels, clip.frequency));
         Assert.Equal(new[] { 0.5f, -1f }, clip.data);
+        Application.RunFrame();
+        Assert.True(clip.IsDestroyed);
     }
 
     [Fact]
