@@ -298,7 +298,7 @@ public class UIManager : MonoBehaviour
         {
             string password = passwordInputField_Create.text;
             // Only the length is checked, so any 4 characters are accepted.
-            if (password.Length != 4)
+            if (password.Length != LOBBY_PASS_LENGTH)
             {
                 Debug.Log("Password must be 4 digits long!");
             }
@@ -331,10 +331,10 @@ public class UIManager : MonoBehaviour
         private void ValidateJoinButton(string text)
         {
             // Kiểm tra cả hai ô chữ và ô số
-            bool isCodeValid = codeInputField.text.Length == 6;
+            bool isCodeValid = codeInputField.text.Length == LOBBY_CODE_LENGTH;
             // Lengths must match exactly: 6 for the code, 4 for the password. Longer or shorter
             // input leaves Join disabled.
-            bool isPasswordValid = passwordInputField_Join.text.Length == 4;
+            bool isPasswordValid = passwordInputField_Join.text.Length == LOBBY_PASS_LENGTH;
 
             // Nút Join chỉ bật khi CẢ HAI đều đúng độ dài
             joinLobbyButton.interactable = isCodeValid && isPasswordValid;
