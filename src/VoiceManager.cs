@@ -94,9 +94,9 @@ public class VoiceManager : NetworkBehaviour
         if (senderData == null) return;
         PlayerVoiceState senderState = GetPlayerVoiceState(senderData.Value.SteamId);
         if (senderState == null) return;
-        bool isContactSpeaker = senderState.IsPressingPushToTalk.Value;
+        bool isPressingPushToTalk = senderState.IsPressingPushToTalk.Value;
 
-        ulong[] listenerIds = GetListenerClientIds(senderClientId, senderData.Value.Team, isContactSpeaker);
+        ulong[] listenerIds = GetListenerClientIds(senderClientId, senderData.Value.Team, isPressingPushToTalk);
         // No RPC is sent when nobody qualifies to hear.
         if (listenerIds.Length == 0) return;
 
@@ -132,9 +132,9 @@ public class VoiceManager : NetworkBehaviour
         // The team and push-to-talk test is repeated against this client's own copy of the lobby
         // list and voice state.
         bool isFriendlyTeam = (senderData.Value.Team == localPlayerData.Value.Team);
-        bool isContactSpeaker = senderState.IsPressingPushToTalk.Value;
+        bool isPressingPushToTalk = senderState.IsPressingPushToTalk.Value;
         
-        if (!isFriendlyTeam && !isContactSpeaker) return;
+        if (!isFriendlyTeam && !isPressingPushToTalk) return;
 
         // Dọn dẹp stream trước khi giải nén
         decompressedStream.Position = 0;
@@ -186,7 +186,7 @@ public class VoiceManager : NetworkBehaviour
         return clientIds.ToArray();
     }
 
-    private ulong[] GetListenerClientIds(ulong senderClientId, Team senderTeam, bool isContactSpeaker)
+    private ulong[] GetListenerClientIds(ulong senderClientId, Team senderTeam, bool isPressingPushToTalk)
     {
         List<ulong> clientIds = new List<ulong>();
         foreach (var clientId in GetClientIdsExcluding(senderClientId))
@@ -195,7 +195,7 @@ public class VoiceManager : NetworkBehaviour
             if (!listenerData.HasValue) continue;
             // Listeners missing from the lobby list are skipped. Push-to-talk opens the voice to
             // every team.
-            if (isContactSpeaker || listenerData.Value.Team == senderTeam)
+            if (isPressingPushToTalk || listenerData.Value.Team == senderTeam)
             {
                 clientIds.Add(clientId);
             }
