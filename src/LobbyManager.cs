@@ -51,7 +51,6 @@ public class LobbyManager : NetworkBehaviour
 
     private const string HostAddressKey = "HostAddress";
     private const string LobbyCodeKey = "LobbyCode";
-    private const string LobbyPasswordKey = "LobbyPassword";
     private const int MAX_PLAYERS_PER_TEAM = 4;
     private const int MAX_LOBBY_SIZE = 8;
 

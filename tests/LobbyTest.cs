@@ -86,8 +86,8 @@ public abstract class LobbyTest : IDisposable
     }
 
     /// <summary>Another Steam user opens a lobby with this game's data.</summary>
-    protected static Lobby OpenLobby(ulong owner, string code = "QWERTY", string password = "1234") =>
-        SteamClient.OpenLobby(owner, ("HostAddress", owner.ToString()), ("LobbyCode", code), ("LobbyPassword", password));
+    protected static Lobby OpenLobby(ulong owner, string code = "QWERTY") =>
+        SteamClient.OpenLobby(owner, ("HostAddress", owner.ToString()), ("LobbyCode", code));
 
     /// <summary>What another machine sends on connecting: its SteamId, its Steam auth ticket's length and bytes, the password typed.</summary>
     protected static byte[] Payload(ulong steamId, string password = "1234")
